@@ -44,13 +44,15 @@ namespace UnityEngine
             {
                 foreach (Collider collider in gameObject.GetComponents<Collider>())
                 {
-                    bool skipped =
-                        !collider.enabled
-                        || (collider.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore);
+                    if (!collider.enabled
+                        || (collider.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore))
+                    {
+                        continue;
+                    }
+
                     Bounds other = collider.bounds;
 
-                    if (!skipped
-                        && Overlaps(center.x, halfExtents.x, other.center.x, other.extents.x)
+                    if (Overlaps(center.x, halfExtents.x, other.center.x, other.extents.x)
                         && Overlaps(center.y, halfExtents.y, other.center.y, other.extents.y)
                         && Overlaps(center.z, halfExtents.z, other.center.z, other.extents.z))
                     {
