@@ -147,9 +147,7 @@ namespace ContagiousRepair
                         continue;
                     }
 
-                    IEnumerable<Piece> touchingPieces = FindTouchingPieces(piece);
-
-                    foreach (Piece touchingPiece in touchingPieces)
+                    foreach (Piece touchingPiece in FindTouchingPieces(piece))
                     {
                         if (touchingPiece == null)
                         {
@@ -279,9 +277,7 @@ namespace ContagiousRepair
             // colliders.
             HashSet<Piece> foundPieces = new HashSet<Piece>();
 
-            Collider[] sourceColliders = sourcePiece.GetComponentsInChildren<Collider>();
-
-            foreach (Collider sourceCollider in sourceColliders)
+            foreach (Collider sourceCollider in sourcePiece.GetComponentsInChildren<Collider>())
             {
                 if (sourceCollider == null || !sourceCollider.enabled)
                 {
