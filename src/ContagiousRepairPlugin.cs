@@ -386,9 +386,7 @@ namespace ContagiousRepair
                 ContagiousRepairPlugin.ManualRepairInProgress
                 && ContagiousRepairPlugin.ManualRepairSucceeded;
 
-            // Both values are read before the reset below clears the shared flags.
-            Piece startingPiece = __state;
-
+            // The flags are read before the reset below clears them.
             ContagiousRepairPlugin.ResetManualRepairTracking();
 
             if (!shouldCascade)
@@ -396,7 +394,7 @@ namespace ContagiousRepair
                 return;
             }
 
-            if (startingPiece == null)
+            if (__state == null)
             {
                 return;
             }
@@ -406,7 +404,7 @@ namespace ContagiousRepair
                 return;
             }
 
-            ContagiousRepairPlugin.Instance.BeginCascade(startingPiece);
+            ContagiousRepairPlugin.Instance.BeginCascade(__state);
         }
 
         /// <summary>
